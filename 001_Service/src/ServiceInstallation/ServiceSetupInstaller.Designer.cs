@@ -17,6 +17,13 @@ namespace ServiceInstallation
 			NativeLibraryLoader.LoadNativeLibrary();
 		}
 
+		public ServiceSetupInstaller()
+		{
+			InitializeComponent();
+			SetServiceDependencies();
+			ConfigureEventLogInstaller();
+		}
+
 		protected override void Dispose(bool disposing)
 		{
 			if (disposing && components != null)
