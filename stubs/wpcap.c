@@ -59,7 +59,7 @@ int pcap_next_ex(pcap_t *p, struct pcap_pkthdr **pkt_header, const u_char **pkt_
     {
         struct timeval timeout;
         socklen_t size = sizeof timeout;
-        struct pollfd capture = { pcap_get_selectable_fd(p), POLLIN, 0 };
+        struct pollfd capture = { pcap_fileno(p), POLLIN, 0 };
 
         getsockopt(capture.fd, SOL_SOCKET, SO_RCVTIMEO, &timeout, &size);
         if (poll(&capture, 1, timeout.tv_sec * 1000 + timeout.tv_usec / 1000) > 0)
