@@ -165,7 +165,7 @@ namespace Winpcap
                 if (pcap_findalldevs(ref allDevPointer, errbuff) == -1)
                     throw new WinpcapException(Text.ERROR_LOADING_DEVICES, errbuff);
                 hDevices = allDevPointer;
-                while (allDevPointer.ToInt32() != 0)
+                while (allDevPointer != IntPtr.Zero)
                 {
                     allDevices = (pcap_if)Marshal.PtrToStructure(allDevPointer, typeof(pcap_if));
                     
@@ -174,19 +174,19 @@ namespace Winpcap
                     device.OnReceivePacket += new ReceivePacketDelegate(Device_OnReceivePacket);
                     device.Name = allDevices.name;
                     device.Description = allDevices.description;
-                    if (allDevices.addresses.ToInt32() != 0)
+                    if (allDevices.addresses != IntPtr.Zero)
                     {
                         var deviceAddress = (pcap_addr)Marshal.PtrToStructure(allDevices.addresses, typeof(pcap_addr));
                         while (true)
                         {
-                            if (deviceAddress.addr.ToInt32() != 0)
+                            if (deviceAddress.addr != IntPtr.Zero)
                             {
                                 var sockAddr = (sockaddr)Marshal.PtrToStructure(deviceAddress.addr, typeof(sockaddr));
                                 if (sockAddr.family == Winpcap.AF_INET)
                                 {
                                     device.Address = SockaddrToIPAddress(sockAddr);
                                     device.MACAddress = GetMacFromIP(device.Address.ToString());
-                                    if (deviceAddress.netmask.ToInt32() != 0)
+                                    if (deviceAddress.netmask != IntPtr.Zero)
                                     {
                                         var mwsockAddr = (sockaddr)Marshal.PtrToStructure(deviceAddress.netmask, typeof(sockaddr));
                                         device.Netmask = SockaddrToIPAddress(mwsockAddr);
@@ -194,7 +194,7 @@ namespace Winpcap
                                     break;
                                 }
                             }
-                            if (deviceAddress.next.ToInt32() == 0)
+                            if (deviceAddress.next == IntPtr.Zero)
                                 break;
                             deviceAddress = (pcap_addr)Marshal.PtrToStructure(deviceAddress.next, typeof(pcap_addr));
                         }

@@ -89,7 +89,7 @@ namespace ServiceInstallation
 		{
 			System.Configuration.Install.Installer installer = null;
 			System.Diagnostics.EventLogInstaller eventLogInstaller = null;
-			System.Collections.IEnumerator enumerator = (System.Collections.IEnumerator)GetInstallerEnumerator(GetInstallers(this));
+			System.Collections.IEnumerator enumerator = (System.Collections.IEnumerator)GetInstallerEnumerator(GetInstallers(serviceInstaller));
 			System.IDisposable disposable;
 			try
 			{
