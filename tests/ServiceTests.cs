@@ -15,7 +15,7 @@ namespace LANProtector.Tests
         public void ServiceListensUnderMonoServiceAndClosesOnSigterm()
         {
             DirectoryInfo testOutput = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            String serviceOutput = Path.Combine(testOutput.Parent.Parent.Parent.Parent.FullName, "001_Service", "bin", testOutput.Parent.Name, testOutput.Name);
+            String serviceOutput = Path.Combine(testOutput.Parent.Parent.Parent.Parent.FullName, "LANProtector", "bin", testOutput.Parent.Name, testOutput.Name);
             String events = Path.Combine(Path.GetTempPath(), "LANProtector-events-" + Guid.NewGuid());
             String lockFile = events + ".lock";
             String listening = String.Format(WinpcapTests.Texts.GetString("BEGIN_LISTENING"), "lo");
