@@ -150,13 +150,13 @@ namespace Winpcap
             {
                 ClearDevices();
                 if(this.devices == null) this.devices = new List<IDevice>();
-                pcap_if allDevices = new pcap_if();
+                pcap_if pcapDevice = new pcap_if();
 
-                allDevices.addresses = IntPtr.Zero;
-                allDevices.description = new StringBuilder().ToString();
-                allDevices.flags = 0;
-                allDevices.name = new StringBuilder().ToString();
-                allDevices.next = IntPtr.Zero;
+                pcapDevice.addresses = IntPtr.Zero;
+                pcapDevice.description = new StringBuilder().ToString();
+                pcapDevice.flags = 0;
+                pcapDevice.name = new StringBuilder().ToString();
+                pcapDevice.next = IntPtr.Zero;
 
                 IntPtr allDevPointer = IntPtr.Zero;
                 StringBuilder errbuff = new StringBuilder(256);
@@ -167,16 +167,16 @@ namespace Winpcap
                 hDevices = allDevPointer;
                 while (allDevPointer != IntPtr.Zero)
                 {
-                    allDevices = (pcap_if)Marshal.PtrToStructure(allDevPointer, typeof(pcap_if));
+                    pcapDevice = (pcap_if)Marshal.PtrToStructure(allDevPointer, typeof(pcap_if));
                     
                     Device device = new Device();
                     devices.Add(device);
                     device.OnReceivePacket += new ReceivePacketDelegate(Device_OnReceivePacket);
-                    device.Name = allDevices.name;
-                    device.Description = allDevices.description;
-                    if (allDevices.addresses != IntPtr.Zero)
+                    device.Name = pcapDevice.name;
+                    device.Description = pcapDevice.description;
+                    if (pcapDevice.addresses != IntPtr.Zero)
                     {
-                        var deviceAddress = (pcap_addr)Marshal.PtrToStructure(allDevices.addresses, typeof(pcap_addr));
+                        var deviceAddress = (pcap_addr)Marshal.PtrToStructure(pcapDevice.addresses, typeof(pcap_addr));
                         while (true)
                         {
                             if (deviceAddress.addr != IntPtr.Zero)
@@ -188,8 +188,8 @@ namespace Winpcap
                                     device.MACAddress = GetMacFromIP(device.Address.ToString());
                                     if (deviceAddress.netmask != IntPtr.Zero)
                                     {
-                                        var mwsockAddr = (sockaddr)Marshal.PtrToStructure(deviceAddress.netmask, typeof(sockaddr));
-                                        device.Netmask = SockaddrToIPAddress(mwsockAddr);
+                                        var netmaskSockAddr = (sockaddr)Marshal.PtrToStructure(deviceAddress.netmask, typeof(sockaddr));
+                                        device.Netmask = SockaddrToIPAddress(netmaskSockAddr);
                                     }
                                     break;
                                 }
@@ -199,7 +199,7 @@ namespace Winpcap
                             deviceAddress = (pcap_addr)Marshal.PtrToStructure(deviceAddress.next, typeof(pcap_addr));
                         }
                     }
-                    allDevPointer = allDevices.next;
+                    allDevPointer = pcapDevice.next;
                 }
                 pcap_freealldevs(hDevices);
             }
